@@ -1,0 +1,14 @@
+namespace Xpdf.PdfAdapter;
+
+/// <summary>
+/// PageNumber is one-based, and width and height are in PDF points.
+/// </summary>
+public sealed record PdfPageInfo(
+    int PageNumber,
+    double WidthPoints,
+    double HeightPoints,
+    int Rotation);
+
+public sealed record PdfDocumentInfo(
+    string SourcePath,
+    IReadOnlyList<PdfPageInfo> Pages);
