@@ -12,3 +12,8 @@ public sealed record PdfPageInfo(
 public sealed record PdfDocumentInfo(
     string SourcePath,
     IReadOnlyList<PdfPageInfo> Pages);
+
+/// <summary>
+/// A rendered page: Bgra holds Width x Height pixels, four bytes each, row by row.
+/// </summary>
+public sealed record PdfPageImage(int Width, int Height, byte[] Bgra);

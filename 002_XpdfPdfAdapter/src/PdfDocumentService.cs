@@ -1,3 +1,6 @@
+using Docnet.Core;
+using Docnet.Core.Models;
+using Docnet.Core.Readers;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xpdf.Core.Editing;
@@ -20,6 +23,42 @@ public sealed class PdfDocumentService
         var fullPath = ValidateSource(sourcePath);
         using var document = OpenDocument(fullPath, PdfDocumentOpenMode.Import);
         return CreateInfo(fullPath, document);
+    }
+
+    /// <summary>
+    /// Renders one page with PDFium, which applies the page's own /Rotate. The scale is in pixels
+    /// per PDF point, and blank areas come back transparent.
+    /// </summary>
+    public PdfPageImage RenderPage(string sourcePath, int pageNumber, double scale)
+    {
+        var fullPath = ValidateSource(sourcePath);
+        IDocReader reader;
+        try
+        {
+            reader = DocLib.Instance.GetDocReader(fullPath, new PageDimensions(scale));
+        }
+        catch (Exception exception) when (IsRecoverableEngineFailure(exception))
+        {
+            throw TranslateOpenFailure(exception);
+        }
+
+        using (reader)
+        {
+            if (pageNumber < 1 || pageNumber > reader.GetPageCount())
+            {
+                throw new InvalidOperationException($"페이지 {pageNumber}은(는) 문서에 없습니다.");
+            }
+
+            try
+            {
+                using var page = reader.GetPageReader(pageNumber - 1);
+                return new PdfPageImage(page.GetPageWidth(), page.GetPageHeight(), page.GetImage());
+            }
+            catch (Exception exception) when (IsRecoverableEngineFailure(exception))
+            {
+                throw TranslateOpenFailure(exception);
+            }
+        }
     }
 
     public PdfDocumentInfo SaveAs(

@@ -1,6 +1,8 @@
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xpdf.Core.Editing;
+using Xpdf.Core.Viewing;
 using Xpdf.PdfAdapter;
 
 namespace Xpdf.Tests;
@@ -22,8 +24,8 @@ public sealed class PdfDocumentServiceTests : IDisposable
         foreach (var (width, height, rotate) in pages)
         {
             PdfPage page = document.AddPage();
-            page.Width = PdfSharp.Drawing.XUnit.FromPoint(width);
-            page.Height = PdfSharp.Drawing.XUnit.FromPoint(height);
+            page.Width = XUnit.FromPoint(width);
+            page.Height = XUnit.FromPoint(height);
             page.Rotate = rotate;
         }
         document.Save(path);
@@ -65,6 +67,36 @@ public sealed class PdfDocumentServiceTests : IDisposable
             [new PdfPageInfo(1, 300, 500, 0), new PdfPageInfo(2, 100, 500, 90)],
             result.Pages);
         Assert.Empty(Directory.GetFiles(_folder, "*.tmp"));
+    }
+
+    [Fact]
+    public void RenderPage_SizesByTheRotatedPage_AndDrawsItsShapes()
+    {
+        string path = MakePdf("shapes.pdf", (200, 300, 0), (400, 250, 90));
+        using (var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify))
+        {
+            using (var graphics = XGraphics.FromPdfPage(document.Pages[0]))
+            {
+                graphics.DrawRectangle(XBrushes.Red, 50, 50, 100, 100);
+            }
+            document.Save(path);
+        }
+        const double scale = 0.5;
+
+        foreach (var page in _service.ReadStructure(path).Pages)
+        {
+            var image = _service.RenderPage(path, page.PageNumber, scale);
+            var expected = PageViewLayout.BaseSize(page.WidthPoints, page.HeightPoints, page.Rotation);
+            Assert.Equal(expected.Width * 72 / 96 * scale, image.Width, precision: 6);
+            Assert.Equal(expected.Height * 72 / 96 * scale, image.Height, precision: 6);
+            Assert.Equal(image.Width * image.Height * 4, image.Bgra.Length);
+        }
+
+        var shapes = _service.RenderPage(path, 1, scale);
+        // The rectangle covers points 50 to 150, so pixel (50, 50) lies inside and (5, 5) outside.
+        Assert.Equal([0, 0, 255, 255], shapes.Bgra.AsSpan((50 * shapes.Width + 50) * 4, 4).ToArray());
+        Assert.Equal(0, shapes.Bgra[(5 * shapes.Width + 5) * 4 + 3]);
+        Assert.Throws<InvalidOperationException>(() => _service.RenderPage(path, 3, scale));
     }
 
     [Fact]
