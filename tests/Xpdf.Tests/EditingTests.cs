@@ -51,7 +51,7 @@ public sealed class EditingTests
     }
 
     [Fact]
-    public void PageRange_RefusesEmptyOutOfRangeAndUnreadableText()
+    public void PageRange_ReadsListsAndOpenRanges_AndRefusesEmptyOutOfRangeAndUnreadableText()
     {
         Assert.Equal([5, 1, 2, 3], PageRange.Parse("5, 1-3, 2", 6));
         Assert.Equal([4, 5, 6], PageRange.Parse("4-", 6));
