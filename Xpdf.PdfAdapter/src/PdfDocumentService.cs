@@ -376,9 +376,8 @@ public sealed class PdfDocumentService
                 document.Pages.MovePage(currentIndex, targetIndex);
                 // Mirror the move in currentOrder so later IndexOf results keep matching document
                 // positions.
-                int movedPageNumber = currentOrder[currentIndex];
                 currentOrder.RemoveAt(currentIndex);
-                currentOrder.Insert(targetIndex, movedPageNumber);
+                currentOrder.Insert(targetIndex, sourcePageNumber);
             }
         }
     }
